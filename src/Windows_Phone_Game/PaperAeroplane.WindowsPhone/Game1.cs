@@ -448,7 +448,7 @@ namespace PaperAeroplane
                             if (gs.GestureType == GestureType.Tap)
                             {
                                 Vector2 v2 = gs.Position;
-                                if (v2.X >= 0 && v2.X < somaAdSize.X &&
+                                if (v2.X >= somaAdPosition.X && v2.X < somaAdPosition.X + somaAdSize.X &&
                                     v2.Y >= somaAdPosition.Y && v2.Y < somaAdPosition.Y + somaAdSize.Y)
                                 {
                                     try
@@ -474,7 +474,7 @@ namespace PaperAeroplane
                             if (gs.GestureType == GestureType.Tap)
                             {
                                 Vector2 v2 = gs.Position;
-                                if (v2.X >= 0 && v2.X < somaAdSize.X &&
+                                if (v2.X >= somaAdPosition.X && v2.X < somaAdPosition.X + somaAdSize.X &&
                                     v2.Y >= somaAdPosition.Y && v2.Y < somaAdPosition.Y + somaAdSize.Y)
                                 {
                                     try
@@ -522,7 +522,7 @@ namespace PaperAeroplane
                         if (gs.GestureType == GestureType.Tap)
                         {
                             Vector2 v2 = gs.Position;
-                            if (v2.X >= 0 && v2.X < somaAdSize.X &&
+                            if (v2.X >= somaAdPosition.X && v2.X < somaAdPosition.X + somaAdSize.X &&
                                 v2.Y >= somaAdPosition.Y && v2.Y < somaAdPosition.Y + somaAdSize.Y)
                             {
                                 try
