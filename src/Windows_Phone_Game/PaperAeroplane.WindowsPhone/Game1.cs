@@ -115,7 +115,7 @@ namespace PaperAeroplane
         string currentAdImageFileName = "";
 
         // The area the ad is drawn in
-        Rectangle someRect = new Rectangle(320, 0, 480, 80);
+        Rectangle somaAdRect = new Rectangle(320, 0, 480, 80);
 
         // Gather input from the Mouse and the touch panel.
         MouseState ms;
@@ -544,7 +544,7 @@ namespace PaperAeroplane
                                                   ms.Y)))
                     {
                         // handle ad press
-                        if (someRect.Contains(new Point(ms.X,
+                        if (somaAdRect.Contains(new Point(ms.X,
                                                   ms.Y)))
                         {
                             if (somaAd.ImageOK == true)
@@ -728,7 +728,7 @@ namespace PaperAeroplane
             if (somaAd.ImageOK == true)
             {
                 spriteBatch.Draw(textureSomaAd,
-                                someRect,
+                                somaAdRect,
                                 Color.White);
             }
 
