@@ -13,11 +13,11 @@ namespace PaperAeroplane.Tests
     using Xunit;
     using static Play;
 
-    // One test a job of ../shared/jobs.md, then the rules they rest on
-    public class JobTests
+    // One test for each thing the game does, then the rules they rest on
+    public class GameTests
     {
         [Fact]
-        public void J1_StartShowsTheTitleScreenWithTheStoredTopScore()
+        public void StartShowsTheTitleScreenWithTheStoredTopScore()
         {
             TopScoreFile = "42000\n";
             Run(game => Title(game));
@@ -37,7 +37,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J2_DoubleTapCountsDownThenStartsTheRun()
+        public void DoubleTapCountsDownThenStartsTheRun()
         {
             TopScoreFile = null;
             Run(game => Countdown(game));
@@ -63,7 +63,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J3_HoldingClimbsReleasingFallsAndTheArrowDives()
+        public void HoldingClimbsReleasingFallsAndTheArrowDives()
         {
             TopScoreFile = null;
             Run(game => Fly(game));
@@ -88,7 +88,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J4_TheCourseNarrowsAndSpeedsUpUntilThePlaneLeavesIt()
+        public void TheCourseNarrowsAndSpeedsUpUntilThePlaneLeavesIt()
         {
             TopScoreFile = null;
             Run(game => Course(game));
@@ -121,7 +121,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J5_ANewTopScoreIsShownAndStoredForTheNextStart()
+        public void ANewTopScoreIsShownAndStoredForTheNextStart()
         {
             TopScoreFile = "1\n";
             int last = 0;
@@ -137,7 +137,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J5_ALowerScoreLeavesTheTopScore()
+        public void ALowerScoreLeavesTheTopScore()
         {
             TopScoreFile = "999999\n";
             Run(game => Crash(game, () =>
@@ -150,7 +150,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J6_SoundsPlayForTheTopScoreTheDangerAndTheCrash()
+        public void SoundsPlayForTheTopScoreTheDangerAndTheCrash()
         {
             TopScoreFile = null;
             Run(game => Crash(game, () =>
@@ -172,7 +172,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J7_TappingTheAdOpensItsAddress()
+        public void TappingTheAdOpensItsAddress()
         {
             string opened = "http://ads.example/paper" + Environment.NewLine;
             StringWriter output = new StringWriter();
@@ -209,7 +209,7 @@ namespace PaperAeroplane.Tests
         }
 
         [Fact]
-        public void J8_TheBackButtonExitsTheGame()
+        public void TheBackButtonExitsTheGame()
         {
             int pad = -1;
             try
